@@ -29,7 +29,7 @@ namespace CozyCritters.Tests
             }
         }
 
-        public static Player Player => World.Player;
+        public static Player Me => World.Player;
 
         /// <summary>Runs the commands and returns what they printed.</summary>
         public static string Run(params string[] lines) => string.Concat(lines.Select(World.Run));
@@ -37,10 +37,10 @@ namespace CozyCritters.Tests
         /// <summary>An empty inventory, no prompt, English, at (x, z) and in daylight.</summary>
         public static void Fresh(float x, float z = 0f)
         {
-            var inv = Player.GetInventory();
-            foreach (var item in inv.GetAllItems()) { Player.UnequipItem(item); inv.RemoveItem(item); }
+            var inv = Me.GetInventory();
+            foreach (var item in inv.GetAllItems()) { Me.UnequipItem(item); inv.RemoveItem(item); }
             TextInput.instance.Cancel();
-            Player.m_hovering = null;
+            Me.m_hovering = null;
             Run("lang English", $"move {x} {z}");
             while (EnvMan.IsNight()) World.Wait(10f);
         }
@@ -56,20 +56,44 @@ namespace CozyCritters.Tests
         public static int Slot(string prefab)
         {
             for (int i = 0; i < 32; i++)
-                if (Player.GetInventory().GetItemAt(i % 8, i / 8)?.m_dropPrefab.name == prefab) return i + 1;
+                if (Me.GetInventory().GetItemAt(i % 8, i / 8)?.m_dropPrefab.name == prefab) return i + 1;
             return 0;
         }
 
         public static Critter Nearest(Func<Critter, bool> which = null) =>
             Critter.All.Where(c => c && (which == null || which(c)))
-                .OrderBy(c => Vector3.Distance(c.transform.position, Player.transform.position)).FirstOrDefault();
+                .OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).FirstOrDefault();
 
         /// <summary>A critter made the way the add-on makes them, a step ahead of the player.</summary>
         public static Critter Spawn(CritterData d, long cage = 0L)
         {
-            var c = Critter.Spawn(d, Player.transform.position + Vector3.forward, Quaternion.identity, cage, 0L);
+            var c = Critter.Spawn(d, Me.transform.position + Vector3.forward, Quaternion.identity, cage, 0L);
             World.Wait(0.1f);
             return c;
+        }
+
+        /// <summary>Runs the world frame by frame until the condition holds or the time is up.</summary>
+        public static bool Within(float seconds, Func<bool> condition)
+        {
+            for (float t = 0f; t <= seconds; t += World.Frame)
+            {
+                if (condition()) return true;
+                World.Wait(World.Frame);
+            }
+            return false;
+        }
+
+        public static bool EmoteOver(Critter c, string kind) => EngineLoop.Roots.Any(g => g.name == "cc_emote_" + kind + "(Clone)" &&
+            Vector3.Distance(g.transform.position, c.transform.position) < 1f);
+
+        public static ZDO Zdo(Critter c) => c.NView.GetZDO();
+
+        /// <summary>Crafts a gift box, opens it and returns the critter that comes out.</summary>
+        public static Critter OpenBox()
+        {
+            Run("give Coins 50", "craft CC_GiftBox");
+            Run($"use {Slot("CC_GiftBox")}", "wait 3");
+            return Nearest();
         }
 
         public static CritterData Adult(Species s = Species.Hamster, int coat = 0) => new CritterData

@@ -133,7 +133,7 @@ namespace Host
             Execute(line);
             // The hand is shown again whenever what it holds changes.
             var held = HandChildren(Player.GetComponent<VisEquipment>().m_rightHand).FirstOrDefault();
-            if (held == m_handShown) return;
+            if (ReferenceEquals(held, m_handShown)) return;
             m_handShown = held;
             if (held) PrintHand(); else Console.WriteLine("[Hand] empty");
         });
