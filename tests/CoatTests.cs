@@ -8,6 +8,8 @@ namespace CozyCritters.Tests
     /// <summary>Coats: how they look, and the rules that roll and mix them.</summary>
     public class CoatTests
     {
+        public CoatTests() => _ = Play.World; // the add-on logs through its loaded plug-in
+
         static Material[] Materials(Critter c, string part) =>
             c.GetComponentsInChildren<Transform>().First(t => t.name == part).GetComponent<Renderer>().sharedMaterials;
 

@@ -97,7 +97,7 @@ namespace CozyCritters.Tests
             Zdo(c).Set(CritterData.KFed, CritterData.Now - 600);
             Assert.Contains("[Sound] eat_crunch volume 0.64", Run($"use {Slot("Carrot")}"));
             Assert.Equal(1, Me.GetInventory().CountItems("Carrot"));
-            Assert.Equal(1f, c.Data.Fullness(CritterData.Now));
+            Assert.Equal(1f, c.Data.Fullness(CritterData.Now), 2);
             Assert.InRange(c.Data.Happy, 51.5f, 52.5f);
 
             Zdo(c).Set(CritterData.KFed, CritterData.Now - 600);

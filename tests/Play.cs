@@ -64,12 +64,20 @@ namespace CozyCritters.Tests
             Critter.All.Where(c => c && (which == null || which(c)))
                 .OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).FirstOrDefault();
 
-        /// <summary>A critter made the way the add-on makes them, a step ahead of the player.</summary>
-        public static Critter Spawn(CritterData d, long cage = 0L)
+        /// <summary>A critter made the way the add-on makes them: inside the cage, or a step ahead of
+        /// the player.</summary>
+        public static Critter Spawn(CritterData d, Cage cage = null)
         {
-            var c = Critter.Spawn(d, Me.transform.position + Vector3.forward, Quaternion.identity, cage, 0L);
+            var pos = cage != null ? cage.RandomInside() : Me.transform.position + Vector3.forward;
+            var c = Critter.Spawn(d, pos, Quaternion.identity, cage != null ? cage.Id : 0L, 0L);
             World.Wait(0.1f);
             return c;
+        }
+
+        public static Cage BuildCage()
+        {
+            Run("give Wood 10", "give Resin 2", "build CC_Cage");
+            return Cage.All.Where(c => c).OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).First();
         }
 
         /// <summary>Runs the world frame by frame until the condition holds or the time is up.</summary>
@@ -98,7 +106,8 @@ namespace CozyCritters.Tests
 
         public static CritterData Adult(Species s = Species.Hamster, int coat = 0) => new CritterData
         {
-            Species = s, Coat = coat, Born = CritterData.Now - 3000, Fed = CritterData.Now, Happy = 75f, HappyT = CritterData.Now
+            Species = s, Coat = coat, Born = CritterData.Now - 3000, Fed = CritterData.Now, Happy = 75f, HappyT = CritterData.Now,
+            Bred = CritterData.Now // no babies in the middle of a test
         };
 
         /// <summary>Runs the host in its own process, in a folder of its own holding the given config

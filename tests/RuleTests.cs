@@ -5,6 +5,8 @@ namespace CozyCritters.Tests
     /// <summary>The bars shown for food and mood, and critter data carried in an item.</summary>
     public class RuleTests
     {
+        public RuleTests() => _ = Play.World; // the add-on logs through its loaded plug-in
+
         [Fact]
         public void BarsRoundUpToFifthsWithoutCountingExactMultiplesTwice()
         {
