@@ -109,6 +109,18 @@ namespace CozyCritters.Tests
             Assert.Equal(("Hop", 3, 0L), (c.Data.Name, c.Data.Coat, c.CageId));
             Assert.True(Vector3.Distance(c.transform.position, Me.transform.position + Vector3.forward) < 0.1f);
             Assert.DoesNotContain(EngineLoop.Roots, g => g.name == "CC_HamsterItem(Clone)");
+
+            Fresh(1250);
+            var cage = BuildCage();
+            Run("move 1250 1"); // the drop spot is the middle of the cage
+            foreach (var name in new[] { "In", "Out" })
+            {
+                Me.m_hovering = NamedAdult(name, 0).gameObject;
+                Run("hold");
+                if (name == "Out") for (int i = 0; i < 3; i++) Spawn(Adult(), cage);
+                Run($"drop {Slot("CC_HamsterItem")}");
+                Assert.Equal(name == "In" ? cage.Id : 0L, Critter.All.Single(c => c && c.Data.Name == name).CageId);
+            }
         }
     }
 }

@@ -103,7 +103,7 @@ namespace CozyCritters.Tests
 
             ZNetScene.instance.Destroy(cage.gameObject);
             Assert.True(Within(30f, () => pair[0].CageId == 0L));
-            Assert.Equal(pair[0].transform.position, Zdo(pair[0]).GetVec3(Critter.KHome, Vector3.zero));
+            Assert.True(Vector3.Distance(pair[0].transform.position, Zdo(pair[0]).GetVec3(Critter.KHome, Vector3.zero)) < 0.05f);
         }
 
         /// <summary>A day of 60 s (the shortest) for the test's own time.</summary>

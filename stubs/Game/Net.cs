@@ -99,7 +99,6 @@ public class ZNetScene : MonoBehaviour
 
     public void AddPrefab(GameObject prefab) { if (!m_prefabs.Contains(prefab)) m_prefabs.Add(prefab); }
     public GameObject GetPrefab(string name) => m_prefabs.FirstOrDefault(p => p && p.name == name);
-    public GameObject GetPrefab(int hash) => m_prefabs.FirstOrDefault(p => p && p.name.GetStableHashCode() == hash);
     public static string GetPrefabName(GameObject go) => go.name.Replace("(Clone)", "");
 
     /// <summary>Removes the object and its ZDO.</summary>

@@ -64,13 +64,14 @@ public class Localization
 
     Localization()
     {
-        foreach (var (lang, words) in new[]
+        string[] keys = { "KEY_Use", "KEY_AltPlace", "hud_rename", "inventory_full" };
+        string[] english = { "E", "Left Shift", "Rename", "Your inventory is full" };
+        string[] russian = { "E", "Левый Shift", "Переименовать", "Инвентарь полон" };
+        for (int i = 0; i < keys.Length; i++)
         {
-            ("English", new[] { "E", "Left Shift", "Rename", "Your inventory is full" }),
-            ("Russian", new[] { "E", "Левый Shift", "Переименовать", "Инвентарь полон" }),
-        })
-            for (int i = 0; i < words.Length; i++)
-                AddWord(lang, new[] { "KEY_Use", "KEY_AltPlace", "hud_rename", "inventory_full" }[i], words[i]);
+            AddWord("English", keys[i], english[i]);
+            AddWord("Russian", keys[i], russian[i]);
+        }
     }
 
     public void AddWord(string language, string key, string text)
@@ -81,7 +82,6 @@ public class Localization
 
     public IReadOnlyDictionary<string, string> GetWords(string language) =>
         m_words.TryGetValue(language, out var d) ? d : new Dictionary<string, string>();
-    public string GetSelectedLanguage() => m_language;
     public void SetLanguage(string language) => m_language = language;
 
     public string Localize(string text)

@@ -16,7 +16,6 @@ namespace UnityEngine
         [SerializeField] Material[] m_materials = new Material[0];
         /// <summary>A copy of the array: edits take effect once it is assigned back.</summary>
         public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = (Material[])value.Clone(); }
-        public Material sharedMaterial => m_materials.Length > 0 ? m_materials[0] : null;
     }
 
     public class MeshRenderer : Renderer { }

@@ -55,7 +55,6 @@ namespace UnityEngine
         bool m_active = true;
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -181,7 +180,6 @@ namespace UnityEngine
         public Transform parent => m_parent;
         public int childCount => m_children.Count;
         public Transform GetChild(int i) => m_children[i];
-        public Transform root => m_parent == null ? this : m_parent.root;
 
         public Vector3 localPosition { get => m_localPosition; set { m_localPosition = value; Dirty(); } }
         public Quaternion localRotation { get => m_localRotation; set { m_localRotation = value; Dirty(); } }
@@ -235,7 +233,6 @@ namespace UnityEngine
             return t;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == this) return;

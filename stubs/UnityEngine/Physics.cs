@@ -46,7 +46,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point;
-        public float distance;
         public Collider collider;
     }
 
@@ -87,7 +86,7 @@ namespace UnityEngine
                 }
                 if (miss || tin < 0f || tin > best) continue;
                 best = tin;
-                hit = new RaycastHit { point = origin + dir * tin, distance = tin, collider = b };
+                hit = new RaycastHit { point = origin + dir * tin, collider = b };
             }
             return hit.collider != null;
         }
