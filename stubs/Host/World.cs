@@ -160,13 +160,15 @@ namespace Host
                 case "e": Interact(false); break;
                 case "alt": Interact(true); break;
                 case "hold": Hold(); return;
-                case "use": if (Slot(arg) is ItemDrop.ItemData used) Player.UseItem(Player.GetInventory(), used, false); break;
+                case "use": if (Slot(arg) is ItemDrop.ItemData used) Player.UseItem(inv, used, false); break;
                 case "drop":
                     if (Slot(arg) is ItemDrop.ItemData dropped) { Player.DropItem(inv, dropped, dropped.m_stack); Console.WriteLine("Dropped " + Shown(dropped)); }
                     break;
                 case "attack": Console.WriteLine(Player.StartAttack(null, false) ? "Attack started" : "No attack"); break;
                 case "type":
-                    if (TextInput.IsVisible()) TextInput.instance.Answer(line.Length > 5 ? line.Substring(5) : ""); else Console.WriteLine("No prompt is open");
+                    // The text is taken as typed after "type ", spaces and all.
+                    var typed = line.TrimStart();
+                    if (TextInput.IsVisible()) TextInput.instance.Answer(typed.Length > 5 ? typed.Substring(5) : ""); else Console.WriteLine("No prompt is open");
                     break;
                 case "cancel": TextInput.instance.Cancel(); break;
                 case "move": Move(arg); break;

@@ -19,7 +19,9 @@ namespace UnityEngine
         public override string ToString() => name;
         static bool Alive(Object o) => !ReferenceEquals(o, null) && !o.m_destroyed;
         public static implicit operator bool(Object o) => Alive(o);
-        public static bool operator ==(Object a, Object b) => Alive(a) || Alive(b) ? ReferenceEquals(a, b) : true;
+        /// <summary>A destroyed object equals null; two objects are equal only when they are the same.</summary>
+        public static bool operator ==(Object a, Object b) =>
+            ReferenceEquals(a, null) ? !Alive(b) : ReferenceEquals(b, null) ? !Alive(a) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object o) => o is Object u ? this == u : o == null && !Alive(this);
         public override int GetHashCode() => base.GetHashCode();
