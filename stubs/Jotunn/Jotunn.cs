@@ -29,13 +29,7 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibility : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-        public NetworkCompatibility(CompatibilityLevel enforceMod, VersionStrictness enforceVersion)
-        {
-            EnforceModOnClients = enforceMod;
-            EnforceSameVersion = enforceVersion;
-        }
+        public NetworkCompatibility(CompatibilityLevel enforceMod, VersionStrictness enforceVersion) { }
     }
 }
 
@@ -44,11 +38,12 @@ namespace Jotunn.Configs
     public class RequirementConfig
     {
         public string Item;
-        public int Amount, AmountPerLevel;
+        public int Amount;
         public bool Recover;
+        /// <summary>Items have no quality levels here, so the amount per level is not kept.</summary>
         public RequirementConfig(string item, int amount, int amountPerLevel, bool recover)
         {
-            Item = item; Amount = amount; AmountPerLevel = amountPerLevel; Recover = recover;
+            Item = item; Amount = amount; Recover = recover;
         }
 
         internal static Piece.Requirement[] Resolve(List<RequirementConfig> l) => l.Select(r => new Piece.Requirement
