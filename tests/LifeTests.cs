@@ -88,12 +88,12 @@ namespace CozyCritters.Tests
             d.TickHappiness(5000 + (long)(CritterData.DayLen / 2), false);
             Assert.Equal(27.5f, d.Happy, 2);
 
-            Fresh(-2000);
+            Fresh(-1900);
             var cage = BuildCage();
             var a = Adult();
             a.Happy = 40f;
             var pair = new[] { Spawn(a, cage), Spawn(a, cage) };
-            Run("move -2030 0");
+            Run("move -1930 0");
             var alone = Adult();
             alone.Happy = 90f;
             var single = Spawn(alone);
@@ -101,9 +101,13 @@ namespace CozyCritters.Tests
             Assert.All(pair, c => Assert.InRange(c.Data.Happy, 53f, 57f));
             Assert.InRange(single.Data.Happy, 73f, 77f);
 
-            ZNetScene.instance.Destroy(cage.gameObject);
+            Run("move -1900 0");
+            Hover("CC_Cage");
+            var stood = cage.transform.position;
+            Assert.Contains("Removed Critter cage", Run("remove"));
             Assert.True(Within(30f, () => pair[0].CageId == 0L));
             Assert.True(Vector3.Distance(pair[0].transform.position, Zdo(pair[0]).GetVec3(Critter.KHome, Vector3.zero)) < 0.05f);
+            Assert.True(Within(120f, () => Vector3.Distance(pair[0].transform.position, stood) > 0.6f));
         }
 
         /// <summary>A day of 60 s (the shortest) for the test's own time.</summary>

@@ -159,6 +159,7 @@ namespace Host
                 case "hover": Hover(arg); break;
                 case "e": Interact(false); break;
                 case "alt": Interact(true); break;
+                case "remove": Remove(); break;
                 case "hold": Hold(); return;
                 case "use": if (Slot(arg) is ItemDrop.ItemData used) Player.UseItem(inv, used, false); break;
                 case "drop":
@@ -276,6 +277,16 @@ namespace Host
         {
             if (!Player.m_hovering) { Console.WriteLine("Nothing to use: hover an object first"); return; }
             Player.Interact(Player.m_hovering, false, alt);
+        }
+
+        /// <summary>The Hammer's remove: the hovered piece is taken away, nothing given back.</summary>
+        void Remove()
+        {
+            var piece = Player.m_hovering ? Player.m_hovering.GetComponent<Piece>() : null;
+            if (!piece) { Console.WriteLine("Nothing to remove: hover a piece first"); return; }
+            var name = Localization.instance.Localize(piece.m_name);
+            ZNetScene.instance.Destroy(piece.gameObject);
+            Console.WriteLine("Removed " + name);
         }
 
         /// <summary>The use key held for a second: a press, then a hold every 0.2 s while the object lasts.</summary>
