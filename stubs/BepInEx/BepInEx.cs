@@ -35,10 +35,8 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         /// <summary>The path of the plug-in's DLL.</summary>
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public static class Paths
@@ -56,8 +54,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = Bootstrap.Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info) ? info
-                : new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
+            Info = Bootstrap.Chainloader.PluginInfos[meta.GUID];
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
             Logger = new ManualLogSource(meta.Name);
         }
@@ -75,17 +72,14 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        readonly ConfigFile m_file;
         T m_value;
-        internal ConfigEntry(ConfigFile file) { m_file = file; }
 
-        /// <summary>Setting it writes the file again.</summary>
-        public T Value { get => m_value; set { m_value = value; m_file.Save(); } }
+        public T Value => m_value;
         internal override object Boxed { get => m_value; set => m_value = (T)value; }
     }
 
-    /// <summary>Values already in the file are read back when a setting is bound; every bind and
-    /// change writes the file with each setting's section, description, default and value.</summary>
+    /// <summary>Values already in the file are read back when a setting is bound; every bind
+    /// writes the file with each setting's section, description, default and value.</summary>
     public class ConfigFile
     {
         readonly List<ConfigEntryBase> m_entries = new List<ConfigEntryBase>();
@@ -108,7 +102,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var e = new ConfigEntry<T>(this) { Section = section, Key = key, Description = description, Default = defaultValue };
+            var e = new ConfigEntry<T> { Section = section, Key = key, Description = description, Default = defaultValue };
             e.Boxed = defaultValue;
             if (m_read.TryGetValue((section, key), out var text))
             {
@@ -161,7 +155,7 @@ namespace BepInEx.Bootstrap
         static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
 
         /// <summary>Finds the [BepInPlugin] classes in the folder's DLLs that reference BepInEx, and adds
-        /// each to the manager object, its dependencies first. One whose dependency is missing is skipped.</summary>
+        /// each to the manager object, its dependencies first.</summary>
         public static void LoadPlugins(string folder, GameObject manager)
         {
             var found = new List<(BepInPlugin meta, Type type, string path)>();
@@ -178,17 +172,12 @@ namespace BepInEx.Bootstrap
             var pending = new List<(BepInPlugin meta, Type type, string path)>(found);
             while (pending.Count > 0)
             {
-                var ready = pending.FirstOrDefault(p => p.type.GetCustomAttributes<BepInDependency>()
+                var ready = pending.First(p => p.type.GetCustomAttributes<BepInDependency>()
                     .All(d => !pending.Any(f => f.meta.GUID == d.DependencyGUID)));
-                if (ready.type == null) { Log.LogError("Circular dependencies: " + string.Join(", ", pending.Select(p => p.meta.GUID))); break; }
                 pending.Remove(ready);
-                var missing = ready.type.GetCustomAttributes<BepInDependency>().Select(d => d.DependencyGUID)
-                    .Where(g => !PluginInfos.ContainsKey(g)).ToList();
-                if (missing.Count > 0) { Log.LogError($"Could not load [{ready.meta.Name}]: missing dependency {string.Join(", ", missing)}"); continue; }
                 Log.LogInfo($"Loading [{ready.meta.Name} {ready.meta.Version}]");
-                var info = new PluginInfo { Metadata = ready.meta, Location = ready.path };
-                PluginInfos[ready.meta.GUID] = info;
-                info.Instance = (BaseUnityPlugin)manager.AddComponent(ready.type);
+                PluginInfos[ready.meta.GUID] = new PluginInfo { Location = ready.path };
+                manager.AddComponent(ready.type);
             }
         }
 

@@ -1,7 +1,7 @@
 // Stand-in for the game's network layer, as one client that owns all it makes: ZDO (typed values
 // by key hash), ZNetView (its object's ZDO and RPCs, called at once), ZNetScene (the prefab
-// registry and the live networked objects), ZNet (world time), ZSyncTransform, and the stable
-// string hash. Only what the add-on and the host call.
+// registry), ZNet (world time), ZSyncTransform, and the stable string hash. Only what the add-on
+// and the host call.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -52,14 +52,7 @@ public class ZNetView : MonoBehaviour
     ZDO m_zdo;
     readonly Dictionary<string, Delegate> m_rpcs = new Dictionary<string, Delegate>();
 
-    void Awake()
-    {
-        if (!ZNetScene.instance) return;
-        m_zdo = new ZDO(ZNet.GetUID());
-        ZNetScene.instance.m_instances.Add(this);
-    }
-
-    void OnDestroy() { if (ZNetScene.instance) ZNetScene.instance.m_instances.Remove(this); }
+    void Awake() => m_zdo = new ZDO(ZNet.GetUID());
 
     public bool IsValid() => m_zdo != null;
     public ZDO GetZDO() => m_zdo;
@@ -92,8 +85,6 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public readonly List<GameObject> m_prefabs = new List<GameObject>();
-    /// <summary>The live networked objects.</summary>
-    public readonly List<ZNetView> m_instances = new List<ZNetView>();
 
     void Awake() => instance = this;
 
@@ -105,7 +96,7 @@ public class ZNetScene : MonoBehaviour
     public void Destroy(GameObject go)
     {
         var nview = go.GetComponent<ZNetView>();
-        if (nview) { m_instances.Remove(nview); nview.ResetZDO(); }
+        if (nview) nview.ResetZDO();
         UnityEngine.Object.Destroy(go);
     }
 }

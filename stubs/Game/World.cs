@@ -35,7 +35,7 @@ public class EnvMan : MonoBehaviour
 
     /// <summary>The part of the day, 0 at midnight and 0.5 at noon.</summary>
     public static float GetDayFraction() =>
-        instance && ZNet.instance ? (float)(ZNet.instance.GetTimeSeconds() % instance.m_dayLengthSec / instance.m_dayLengthSec) : 0.5f;
+        (float)(ZNet.instance.GetTimeSeconds() % instance.m_dayLengthSec / instance.m_dayLengthSec);
 
     /// <summary>Night runs from 21:00 to 05:00.</summary>
     public static bool IsNight() { float f = GetDayFraction(); return f < 5f / 24f || f >= 21f / 24f; }
@@ -149,7 +149,6 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public bool m_recover = true;
     }
 
     public string m_name = "", m_description = "", m_category = "", m_craftingStation = "";
@@ -167,8 +166,6 @@ public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
     public int m_amount = 1;
-    public bool m_enabled = true;
-    public string m_craftingStation = "";
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 

@@ -230,7 +230,7 @@ namespace Host
 
         void Craft(string name)
         {
-            var recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r.m_enabled && r.m_item.name == name);
+            var recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r.m_item.name == name);
             if (recipe == null) { Console.WriteLine("No recipe for " + name); return; }
             if (!Pay(recipe.m_resources)) return;
             var item = Player.GetInventory().AddItem(name, recipe.m_amount, 1, 0, 0L, "", false, false);

@@ -39,16 +39,16 @@ namespace Jotunn.Configs
     {
         public string Item;
         public int Amount;
-        public bool Recover;
-        /// <summary>Items have no quality levels here, so the amount per level is not kept.</summary>
+        /// <summary>Items have no quality levels and nothing is given back here, so the amount per level
+        /// and the recover flag are not kept.</summary>
         public RequirementConfig(string item, int amount, int amountPerLevel, bool recover)
         {
-            Item = item; Amount = amount; Recover = recover;
+            Item = item; Amount = amount;
         }
 
         internal static Piece.Requirement[] Resolve(List<RequirementConfig> l) => l.Select(r => new Piece.Requirement
         {
-            m_resItem = ObjectDB.instance.GetItemPrefab(r.Item)?.GetComponent<ItemDrop>(), m_amount = r.Amount, m_recover = r.Recover
+            m_resItem = ObjectDB.instance.GetItemPrefab(r.Item)?.GetComponent<ItemDrop>(), m_amount = r.Amount
         }).ToArray();
     }
 
@@ -184,7 +184,6 @@ namespace Jotunn.Managers
                 name = "Recipe_" + item.ItemPrefab.name,
                 m_item = item.ItemDrop,
                 m_amount = item.Config.Amount,
-                m_craftingStation = item.Config.CraftingStation ?? "",
                 m_resources = RequirementConfig.Resolve(item.Config.Requirements)
             });
         }
@@ -225,9 +224,7 @@ namespace Jotunn.Managers
             public RenderRequest(GameObject target) { Target = target; }
         }
 
-        /// <summary>A blank sprite of the asked size.</summary>
-        public Sprite Render(RenderRequest request) =>
-            Sprite.Create(new Texture2D(request.Width, request.Height) { name = "icon_" + request.Target.name },
-                new Rect(0, 0, request.Width, request.Height), new Vector2(0.5f, 0.5f));
+        /// <summary>A blank sprite named after the target.</summary>
+        public Sprite Render(RenderRequest request) => new Sprite { name = "icon_" + request.Target.name };
     }
 }

@@ -62,26 +62,18 @@ namespace UnityEngine
 
     public class Texture2D : Object
     {
-        public int width, height;
         public FilterMode filterMode;
         public TextureWrapMode wrapMode;
-        Color[] m_pixels;
 
-        public Texture2D(int width, int height, TextureFormat format = TextureFormat.RGBA32, bool mipChain = true)
-        {
-            this.width = width; this.height = height;
-            m_pixels = new Color[width * height];
-        }
+        /// <summary>Nothing is drawn, so no pixels are kept.</summary>
+        public Texture2D(int width, int height, TextureFormat format = TextureFormat.RGBA32, bool mipChain = true) { }
 
-        public void SetPixels(Color[] colors) => m_pixels = (Color[])colors.Clone();
+        public void SetPixels(Color[] colors) { }
         public void Apply() { }
     }
 
-    public class Sprite : Object
-    {
-        /// <summary>Blank: only the texture's name is kept.</summary>
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { name = texture ? texture.name : "" };
-    }
+    /// <summary>Blank: only a name.</summary>
+    public class Sprite : Object { }
 
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
 
@@ -103,7 +95,7 @@ namespace UnityEngine
         public AudioRolloffMode rolloffMode;
         public float minDistance = 1f, maxDistance = 500f;
         public float dopplerLevel = 1f;
-        public float pitch = 1f, volume = 1f;
+        public float pitch = 1f;
         public AudioMixerGroup outputAudioMixerGroup;
 
         /// <summary>Prints the clip and its volume, unless the sound is 3D and the listener is out of range.</summary>
@@ -113,7 +105,7 @@ namespace UnityEngine
             var listener = AudioListener.s_all.FirstOrDefault(l => l && l.gameObject.activeInHierarchy);
             if (spatialBlend > 0f && listener && Vector3.Distance(listener.transform.position, transform.position) > maxDistance) return;
             string group = outputAudioMixerGroup ? $" [{outputAudioMixerGroup.name}]" : "";
-            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[Sound] {0} volume {1:0.00}{2}", clip.name, volume * volumeScale, group));
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[Sound] {0} volume {1:0.00}{2}", clip.name, volumeScale, group));
         }
     }
 
@@ -123,7 +115,8 @@ namespace UnityEngine
     {
         readonly Dictionary<string, Object> m_assets = new Dictionary<string, Object>();
 
-        /// <summary>Null for a file that is not a bundle.</summary>
+        /// <summary>Any readable file is read as a bundle; null when the file is missing or its read
+        /// fails with an I/O error.</summary>
         public static AssetBundle LoadFromFile(string path)
         {
             string[] lines;

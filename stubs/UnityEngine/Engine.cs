@@ -2,7 +2,6 @@
 // calls (Awake, Start, Update, Invoke, LateUpdate, then the destroys that are due), and the copy
 // that Instantiate makes the way Unity's serialization does.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -61,7 +60,7 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Console.WriteLine($"[Exception] {mb.GetType().Name}.{method}: {e.InnerException}"); }
         }
 
-        static bool Runs(MonoBehaviour mb) => mb && mb.enabled && mb.gameObject.activeInHierarchy;
+        static bool Runs(MonoBehaviour mb) => mb && mb.gameObject.activeInHierarchy;
 
         public static void Step(float dt)
         {
@@ -91,13 +90,12 @@ namespace UnityEngine
     }
 
     /// <summary>Instantiate's copy: the hierarchy, each component's public and [SerializeField]
-    /// fields, [Serializable] classes copied deeply, references into the copied hierarchy pointed at
-    /// the copies. Other state starts from the field initialisers.</summary>
+    /// fields, [Serializable] classes copied deeply. Other state starts from the field initialisers.</summary>
     static class Copier
     {
         static readonly Dictionary<Type, FieldInfo[]> s_fields = new Dictionary<Type, FieldInfo[]>();
 
-        internal static Object Copy(Object original, Transform parent, bool worldPositionStays, (Vector3, Quaternion)? pose)
+        internal static Object Copy(Object original, Transform parent, (Vector3, Quaternion)? pose)
         {
             if (!(original is GameObject src)) throw new NotSupportedException("Only GameObjects are instantiated here");
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
@@ -109,12 +107,8 @@ namespace UnityEngine
                 copy.name = src.name + "(Clone)";
                 foreach (var pair in map.ToArray())
                     if (pair.Key is Component c && !(c is Transform))
-                        CopyFields(c, pair.Value, map);
-                if (parent != null)
-                {
-                    if (worldPositionStays) { copy.transform.position = src.transform.position; copy.transform.rotation = src.transform.rotation; }
-                    copy.transform.SetParent(parent, worldPositionStays);
-                }
+                        CopyFields(c, pair.Value);
+                if (parent != null) copy.transform.SetParent(parent, false);
                 if (pose is (Vector3 p, Quaternion r)) { copy.transform.position = p; copy.transform.rotation = r; }
             }
             finally { EngineLoop.s_copying--; }
@@ -155,46 +149,32 @@ namespace UnityEngine
             return s_fields[type] = l.ToArray();
         }
 
-        static void CopyFields(object from, object to, Dictionary<object, object> map)
+        static void CopyFields(object from, object to)
         {
             foreach (var fi in Fields(from.GetType()))
-                if (TryCopy(fi.GetValue(from), fi.FieldType, map, out var v)) fi.SetValue(to, v);
+                if (TryCopy(fi.GetValue(from), fi.FieldType, out var v)) fi.SetValue(to, v);
         }
 
         /// <summary>False for a type that Unity does not serialize; the field keeps its initial value.</summary>
-        static bool TryCopy(object v, Type type, Dictionary<object, object> map, out object result)
+        static bool TryCopy(object v, Type type, out object result)
         {
             result = null;
-            if (type.IsValueType || type == typeof(string)) { result = v; return true; }
-            if (typeof(Object).IsAssignableFrom(type))
-            {
-                result = v != null && map.TryGetValue(v, out var m) ? m : v;
-                return true;
-            }
+            if (type.IsValueType || type == typeof(string) || typeof(Object).IsAssignableFrom(type)) { result = v; return true; }
             if (type.IsArray)
             {
                 if (v == null) return true;
                 var a = (Array)v;
                 var na = Array.CreateInstance(type.GetElementType(), a.Length);
                 for (int i = 0; i < a.Length; i++)
-                    if (TryCopy(a.GetValue(i), type.GetElementType(), map, out var e)) na.SetValue(e, i);
+                    if (TryCopy(a.GetValue(i), type.GetElementType(), out var e)) na.SetValue(e, i);
                 result = na;
-                return true;
-            }
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
-            {
-                if (v == null) return true;
-                var nl = (IList)Activator.CreateInstance(type);
-                foreach (var e in (IList)v)
-                    if (TryCopy(e, type.GetGenericArguments()[0], map, out var ne)) nl.Add(ne);
-                result = nl;
                 return true;
             }
             if (type.IsClass && type.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(type) && !type.IsGenericType)
             {
                 if (v == null) return true;
                 result = Activator.CreateInstance(v.GetType(), true);
-                CopyFields(v, result, map);
+                CopyFields(v, result);
                 return true;
             }
             return false;

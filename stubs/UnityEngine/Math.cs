@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's maths types (Vector2, Vector3, Quaternion, Mathf, Random, Color,
+// Stand-in for the Unity engine's maths types (Vector3, Quaternion, Mathf, Random, Color,
 // ColorUtility, Rect), with Unity's conventions: left-handed, degrees, Euler angles applied Z, then
 // X, then Y. Only what the add-on and the other stand-ins call.
 using System;
@@ -6,12 +6,6 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Vector2
-    {
-        public float x, y;
-        public Vector2(float x, float y) { this.x = x; this.y = y; }
-    }
-
     public struct Vector3
     {
         public float x, y, z;
@@ -41,7 +35,6 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(x, y, z);
 
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) =>
             new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
@@ -107,12 +100,11 @@ namespace UnityEngine
         }
 
         /// <summary>A zero forward gives the identity.</summary>
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-        public static Quaternion LookRotation(Vector3 forward, Vector3 up)
+        public static Quaternion LookRotation(Vector3 forward)
         {
             var f = forward.normalized;
             if (f == Vector3.zero) return identity;
-            var r = Vector3.Cross(up, f).normalized;
+            var r = Vector3.Cross(Vector3.up, f).normalized;
             if (r == Vector3.zero) r = Vector3.right;
             var u = Vector3.Cross(f, r);
             // Rotation matrix with columns r, u, f, turned into a quaternion.
@@ -225,14 +217,13 @@ namespace UnityEngine
 
     public static class ColorUtility
     {
-        /// <summary>Takes "#RRGGBB" or "#RRGGBBAA"; anything else fails and gives clear black.</summary>
+        /// <summary>Takes "#RRGGBB"; anything else fails and gives clear black.</summary>
         public static bool TryParseHtmlString(string s, out Color c)
         {
             c = default;
-            if (s == null || s.Length < 7 || s[0] != '#' || (s.Length != 7 && s.Length != 9) ||
+            if (s == null || s.Length != 7 || s[0] != '#' ||
                 !uint.TryParse(s.Substring(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
-            if (s.Length == 7) v = (v << 8) | 0xFF;
-            c = new Color((v >> 24) / 255f, ((v >> 16) & 0xFF) / 255f, ((v >> 8) & 0xFF) / 255f, (v & 0xFF) / 255f);
+            c = new Color((v >> 16) / 255f, ((v >> 8) & 0xFF) / 255f, (v & 0xFF) / 255f);
             return true;
         }
 

@@ -16,7 +16,6 @@ namespace UnityEngine
         string m_name = "";
         public virtual string name { get => m_name; set => m_name = value; }
 
-        public override string ToString() => name;
         static bool Alive(Object o) => !ReferenceEquals(o, null) && !o.m_destroyed;
         public static implicit operator bool(Object o) => Alive(o);
         /// <summary>A destroyed object equals null; two objects are equal only when they are the same.</summary>
@@ -26,11 +25,12 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Object u ? this == u : o == null && !Alive(this);
         public override int GetHashCode() => base.GetHashCode();
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Copier.Copy(original, null, false, null);
+        public static T Instantiate<T>(T original) where T : Object => (T)Copier.Copy(original, null, null);
+        /// <summary>Every caller passes worldPositionStays false: the copy keeps its local pose under the parent.</summary>
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Copier.Copy(original, parent, worldPositionStays, null);
+            (T)Copier.Copy(original, parent, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            (T)Copier.Copy(original, null, false, (position, rotation));
+            (T)Copier.Copy(original, null, (position, rotation));
 
         /// <summary>Done at the end of the frame, or of the frame in which the delay runs out.</summary>
         public static void Destroy(Object obj, float delay = 0f)
@@ -67,7 +67,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)m_components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -152,10 +151,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled = true;
-    }
+    public class Behaviour : Component { }
 
     public class MonoBehaviour : Behaviour
     {
@@ -222,17 +218,8 @@ namespace UnityEngine
             return new Vector3(l.x / m_lossyScale.x, l.y / m_lossyScale.y, l.z / m_lossyScale.z);
         }
 
-        /// <summary>A direct child of that name, or a path of names joined by '/'.</summary>
-        public Transform Find(string n)
-        {
-            var t = this;
-            foreach (var part in n.Split('/'))
-            {
-                t = t.m_children.FirstOrDefault(c => c.name == part);
-                if (t == null) return null;
-            }
-            return t;
-        }
+        /// <summary>A direct child of that name.</summary>
+        public Transform Find(string n) => m_children.FirstOrDefault(c => c.name == n);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
