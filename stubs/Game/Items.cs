@@ -11,7 +11,7 @@ using UnityEngine;
 [Serializable]
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None }
+    public enum AttackType { None }
     public AttackType m_attackType;
 }
 
@@ -34,8 +34,8 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, Torch }
-        public enum AnimationState { Unarmed, Torch }
+        public enum ItemType { Material, Consumable, Torch }
+        public enum AnimationState { Torch }
 
         public SharedData m_shared = new SharedData();
         public int m_stack = 1, m_quality = 1, m_variant;

@@ -57,8 +57,8 @@ namespace UnityEngine
     }
 
     public enum TextureFormat { RGBA32 }
-    public enum FilterMode { Point, Bilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Point }
+    public enum TextureWrapMode { Repeat }
 
     public class Texture2D : Object
     {
@@ -75,7 +75,7 @@ namespace UnityEngine
     /// <summary>Blank: only a name.</summary>
     public class Sprite : Object { }
 
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Linear }
 
     public class AudioClip : Object
     {
