@@ -26,8 +26,8 @@ namespace CozyCritters
         private Transform m_body, m_head, m_earL, m_earR, m_eyeL, m_eyeR;
         private Transform[] m_feet = new Transform[4];
         private Vector3[] m_footPos = new Vector3[4];
-        private Vector3 m_bodyPos, m_headPos;
-        private Quaternion m_earLRot, m_earRRot;
+        private Vector3 m_bodyPos, m_headPos, m_bodyScale;
+        private Quaternion m_bodyRot, m_headRot, m_earLRot, m_earRRot;
         private Vector3 m_eyeScale;
         private float m_phase, m_breath, m_sleepBlend;
         private float m_blinkT, m_nextBlink, m_earT, m_nextEar;
@@ -58,11 +58,11 @@ namespace CozyCritters
             var feetNames = new[] { "FootFL", "FootFR", "FootBL", "FootBR" };
             // A missing foot stays null and LateUpdate skips it.
             for (int n = 0; n < 4; n++) { m_feet[n] = Find(feetNames[n]); if (m_feet[n]) m_footPos[n] = m_feet[n].localPosition; }
-            if (m_body) m_bodyPos = m_body.localPosition;
-            if (m_head) m_headPos = m_head.localPosition;
+            if (m_body) { m_bodyPos = m_body.localPosition; m_bodyScale = m_body.localScale; m_bodyRot = m_body.localRotation; }
+            if (m_head) { m_headPos = m_head.localPosition; m_headRot = m_head.localRotation; }
             if (m_earL) m_earLRot = m_earL.localRotation;
             if (m_earR) m_earRRot = m_earR.localRotation;
-            if (m_eyeL) m_eyeScale = m_eyeL.localScale;
+            if (m_eyeL || m_eyeR) m_eyeScale = (m_eyeL ? m_eyeL : m_eyeR).localScale;
         }
 
         private Transform Find(string n)
@@ -110,9 +110,9 @@ namespace CozyCritters
 
             // Breath stretches Y and narrows X. Sleep makes the body wider and 14 percent shorter.
             Vector3 scale = new Vector3(1f + sl * 0.08f - breath * 0.4f, 1f - sl * 0.14f + breath, 1f + sl * 0.04f);
-            m_body.localScale = scale;
+            m_body.localScale = Vector3.Scale(m_bodyScale, scale);
             float tilt = Held ? Mathf.Sin(t * 9f) * 7f : 0f;
-            m_body.localRotation = Quaternion.Euler(0f, 0f, tilt);
+            m_body.localRotation = m_bodyRot * Quaternion.Euler(0f, 0f, tilt);
             m_body.localPosition = m_bodyPos + new Vector3(0f, bob + hop - sl * 0.01f, 0f);
 
             if (Time.time > m_nextLook)
@@ -131,7 +131,7 @@ namespace CozyCritters
             // Random glances fade out fully while sleeping or eating and mostly while walking, so
             // the nose angle alone sets the head then.
             Quaternion look = Quaternion.Slerp(m_look, Quaternion.identity, Mathf.Max(sl, moving * 0.6f, m_eatT > 0f ? 1 : 0));
-            m_head.localRotation = look * Quaternion.Euler(nose, 0f, 0f);
+            m_head.localRotation = m_headRot * look * Quaternion.Euler(nose, 0f, 0f);
             m_head.localPosition = m_headPos + new Vector3(0f, bob * 0.7f + hop - sl * 0.025f + breath * 0.01f, 0f);
 
             if (Time.time > m_nextEar)

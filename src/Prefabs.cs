@@ -133,7 +133,13 @@ public static class Prefabs
     private static GameObject AddModel(Transform parent, string model, string childName)
     {
         var src = Model(model);
-        if (!src) { Plugin.Log.LogError("Model missing in bundle: " + model); return new GameObject(childName); }
+        if (!src)
+        {
+            Plugin.Log.LogError("Model missing in bundle: " + model);
+            var bare = new GameObject(childName);
+            bare.transform.SetParent(parent, false);
+            return bare;
+        }
         var g = UnityEngine.Object.Instantiate(src, parent, false);
         g.name = childName;
         foreach (var c in g.GetComponentsInChildren<Collider>(true))
@@ -322,7 +328,7 @@ public static class Prefabs
         var coats = Coats.For(s);
         var icons = new Sprite[coats.Length];
         var src = Model(s == Species.GuineaPig ? "guineapig" : "hamster");
-        for (int i = 0; i < coats.Length; i++)
+        for (int i = 0; src && i < coats.Length; i++)
         {
             // The coat is applied while the copy sits under the inactive root, so nothing on the
             // model wakes before it is detached.
@@ -332,7 +338,7 @@ public static class Prefabs
             icons[i] = RenderIcon(render, IconRot);
             UnityEngine.Object.Destroy(render);
         }
-        // If the first render failed, the base item's icons are kept.
+        // If the model is missing or the first render failed, the base item's icons are kept.
         if (icons[0]) shared.m_icons = icons;
 
         ItemManager.Instance.AddItem(ci);

@@ -81,6 +81,18 @@ namespace CozyCritters.Tests
             Assert.InRange(c.Data.Happy, 82.5f, 83.5f);
             Run("wait 20", "e");
             Assert.InRange(c.Data.Happy, 89.5f, 91.5f);
+
+            // A model whose body and head rest turned and scaled keeps that pose under the hop.
+            var anim = c.GetComponentInChildren<CritterAnim>();
+            Transform body = anim.transform.Find("Body"), head = anim.transform.Find("Head");
+            var turned = Quaternion.Euler(0f, 90f, 0f);
+            body.localScale = Vector3.one * 2f;
+            body.localRotation = head.localRotation = turned;
+            anim.Rebuild();
+            Run("wait 0.2");
+            Assert.InRange(body.localScale.y, 1.9f, 2.1f);
+            Assert.True(Quaternion.Angle(body.localRotation, turned) < 1f);
+            Assert.True(Quaternion.Angle(head.localRotation, turned) < 45f);
         }
 
         [Fact]
