@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
@@ -45,7 +44,7 @@ namespace CozyCritters
         CritterAnim m_anim;
         AudioSource m_audio;
         Act m_act = Act.Idle;
-        float m_timer, m_stuck, m_tick, m_needsTick, m_breedTick, m_lookTick;
+        float m_timer, m_stuck, m_tick, m_needsTick, m_breedTick;
         float m_pressTime = -10f;
         bool m_pickedUp;
         Vector3 m_target, m_lastPos;
@@ -137,7 +136,7 @@ namespace CozyCritters
                     // units (not one dated in the future), or for a critter still awaiting a name
                     // that was fed within 4 units.
                     if (now - d.Born >= 0 && now - d.Born < 4 ||
-                        (zdo.GetLong(KNamer) is long n && n != 0 && now - d.Fed < 4))
+                        (zdo.GetLong(KNamer) != 0 && now - d.Fed < 4))
                         PlayFx(Fx.Born);
                 }
                 AskNameIfMine(zdo);
@@ -265,7 +264,7 @@ namespace CozyCritters
             if (cageId == 0 || !CanBreed(d, now)) return;
             var cage = Cage.Find(cageId);
             // A cage takes at most 4; go-home uses the same limit.
-            if (cage == null || CountInCage(cageId) >= 4) return;
+            if (cage == null || CountInCage(cageId) >= Cage.Capacity) return;
 
             long uid = zdo.GetLong(KUid);
             Critter mate = null;
@@ -288,7 +287,7 @@ namespace CozyCritters
             Spawn(baby, cage.RandomInside(), Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f), cageId, 0L);
             zdo.Set(CritterData.KBred, now);
             // The mate's KBred is set by its own owner through this RPC.
-            mate.m_nview.InvokeRPC("CC_Bred", Array.Empty<object>());
+            mate.m_nview.InvokeRPC("CC_Bred");
             // Unnamed parents are sent as localization tokens and localized on each receiving
             // client. The two names are joined by a newline and split on it there.
             string na = string.IsNullOrEmpty(d.Name) ? "$cc_" + Species.ToString().ToLowerInvariant() : d.Name;
@@ -323,7 +322,7 @@ namespace CozyCritters
                 var c = Cage.Find(goHome);
                 // The target cage is rechecked every frame. If it is gone or already holds 4, the
                 // trip is dropped and normal AI resumes.
-                if (c == null || c.Count() >= 4) { zdo.Set(KGoHome, 0L); }
+                if (c == null || c.Count() >= Cage.Capacity) { zdo.Set(KGoHome, 0L); }
                 else
                 {
                     m_target = c.DoorOutside;

@@ -20,7 +20,7 @@ namespace CozyCritters
                 pos = hit.point;
             long pen = 0L;
             foreach (var c in Cage.All)
-                if (c && c.Contains(pos) && c.Count() < 4) { pen = c.Id; pos = c.ClampInside(pos); break; }
+                if (c && c.Contains(pos) && c.Count() < Cage.Capacity) { pen = c.Id; pos = c.ClampInside(pos); break; }
             Critter.Spawn(d, pos, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f), pen, 0L);
             ZNetScene.instance.Destroy(gameObject);
         }
