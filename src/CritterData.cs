@@ -10,14 +10,14 @@ namespace CozyCritters
     /// </summary>
     public class CritterData
     {
-        public static readonly int KSpecies = StringExtensionMethods.GetStableHashCode("cc_species");
-        public static readonly int KCoat = StringExtensionMethods.GetStableHashCode("cc_coat");
-        public static readonly int KName = StringExtensionMethods.GetStableHashCode("cc_name");
-        public static readonly int KBorn = StringExtensionMethods.GetStableHashCode("cc_born");
-        public static readonly int KFed = StringExtensionMethods.GetStableHashCode("cc_fed");
-        public static readonly int KHappy = StringExtensionMethods.GetStableHashCode("cc_happy");
-        public static readonly int KHappyT = StringExtensionMethods.GetStableHashCode("cc_happyT");
-        public static readonly int KBred = StringExtensionMethods.GetStableHashCode("cc_bred");
+        public static readonly int KSpecies = "cc_species".GetStableHashCode();
+        public static readonly int KCoat = "cc_coat".GetStableHashCode();
+        public static readonly int KName = "cc_name".GetStableHashCode();
+        public static readonly int KBorn = "cc_born".GetStableHashCode();
+        public static readonly int KFed = "cc_fed".GetStableHashCode();
+        public static readonly int KHappy = "cc_happy".GetStableHashCode();
+        public static readonly int KHappyT = "cc_happyT".GetStableHashCode();
+        public static readonly int KBred = "cc_bred".GetStableHashCode();
 
         public const string ItemKey = "cozycritters";
 
@@ -33,7 +33,7 @@ namespace CozyCritters
         {
             // Floored at 60 s so the per-day divisions below stay bounded. Falls back to 1800 s
             // without an environment.
-            get { return EnvMan.instance ? Mathf.Max(60f, (float)EnvMan.instance.m_dayLengthSec) : 1800f; }
+            get { return EnvMan.instance ? Mathf.Max(60f, EnvMan.instance.m_dayLengthSec) : 1800f; }
         }
 
         public Species Species;

@@ -8,7 +8,7 @@ namespace CozyCritters
     /// </summary>
     public class GiftBoxOpening : MonoBehaviour
     {
-        public static readonly int KOpener = StringExtensionMethods.GetStableHashCode("cc_opener");
+        public static readonly int KOpener = "cc_opener".GetStableHashCode();
         private const float Duration = 2.8f;
         private ZNetView m_nview;
         private Transform m_box, m_lid;
@@ -103,7 +103,7 @@ namespace CozyCritters
         /// </summary>
         static bool Prefix(Player __instance, Inventory inventory, ItemDrop.ItemData item, ref bool __result)
         {
-            if (item == null || !item.m_dropPrefab || item.m_dropPrefab.name != "CC_GiftBox") return true;
+            if (item == null || !item.m_dropPrefab || item.m_dropPrefab.name != Prefabs.GiftBoxItem) return true;
             __result = false;
             var player = __instance;
             if (player != Player.m_localPlayer) return false;
@@ -122,7 +122,7 @@ namespace CozyCritters
             // The item is removed only after a spot is found.
             inventory.RemoveOneItem(item);
             // The box is turned to face back toward the player.
-            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("CC_GiftBoxOpen"), at,
+            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(Prefabs.GiftBoxOpen), at,
                                                Quaternion.LookRotation(-player.transform.forward.Flat().normalized));
             // The opener ID is set right after instantiation, before the box's Update reaches the
             // spawn at 2.8 s.
