@@ -410,7 +410,7 @@ namespace CozyCritters
                     pool.Add(c);
                 }
             }
-            pool.Sort((Critter a, Critter b) => Vector3.Distance(a.transform.position, transform.position).CompareTo(Vector3.Distance(b.transform.position, transform.position)));
+            pool.Sort((a, b) => Vector3.Distance(a.transform.position, transform.position).CompareTo(Vector3.Distance(b.transform.position, transform.position)));
             int sent = 0;
             foreach (Critter c in pool)
             {

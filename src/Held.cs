@@ -153,9 +153,9 @@ namespace CozyCritters
             m_anim.transform.localRotation = Quaternion.Euler(Plugin.HeldRotation);
         }
 
-        public void Setup(int style)
+        public void Setup(int coat)
         {
-            Looks.ApplyCoat(m_anim ? m_anim.gameObject : gameObject, Species, style);
+            Looks.ApplyCoat(m_anim ? m_anim.gameObject : gameObject, Species, coat);
         }
 
         public void Pet()
